@@ -1,0 +1,13 @@
+namespace Jak3Guns
+{
+    /// <summary>
+    /// Declaration order fixes the stored values, so append rather than reorder.
+    /// </summary>
+    public enum JakGunColor
+    {
+        Red,
+        Yellow,
+        Blue,
+        Dark
+    }
+}

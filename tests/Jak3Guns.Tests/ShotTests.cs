@@ -10,16 +10,16 @@ namespace Jak3Guns.Tests
     // Each shot fired from a held gun, as the game does.
     public class ShotTests : Scene
     {
-        FVRViveHand h;
-        JakGun g;
+        FVRViveHand hand;
+        JakGun gun;
 
-        static T P<T>() where T : JakProjectile { return (T)Range.Shot(typeof(T)); }
-        static Sosig E(float x, float z, float y = 1.2f) { return Range.Enemy(new Vector3(x, y, z)); }
+        static T Prefab<T>() where T : JakProjectile { return (T)Range.Shot(typeof(T)); }
+        static Sosig Enemy(float x, float z, float y = 1.2f) { return Range.Enemy(new Vector3(x, y, z)); }
         static float Lost(Sosig s) { return 10000f - s.Mustard; }
-        static T One<T>() where T : Object { return Object.FindObjectsOfType<T>().LastOrDefault(); }
-        static Rigidbody R(Sosig s) { return s.Links[0].R; }
+        static T Newest<T>() where T : Object { return Object.FindObjectsOfType<T>().LastOrDefault(); }
+        static Rigidbody BodyOf(Sosig s) { return s.Links[0].R; }
 
-        static GameObject Pre(string n) { var o = new GameObject(n); Frames.Prefab(o); return o; }
+        static GameObject PrefabObject(string n) { var o = new GameObject(n); Frames.Prefab(o); return o; }
 
         // A part of the player's body at (0, 1.2, z), on the line of fire.
         void Body(float z)
@@ -41,32 +41,32 @@ namespace Jak3Guns.Tests
         // Builds the gun for the prefab, grabs it and pulls: the shot leaves on the second frame.
         void Fire(JakProjectile p)
         {
-            g = Range.Gun(p);
-            Range.Magazine(g);
-            h = Range.Hand();
-            h.Grab(g);
+            gun = Range.Gun(p);
+            Range.Magazine(gun);
+            hand = Range.Hand();
+            hand.Grab(gun);
             Pull();
         }
 
-        void Pull() { h.Input.TriggerFloat = 1f; Step(); Step(); }
+        void Pull() { hand.Input.TriggerFloat = 1f; Step(); Step(); }
         // The gun reads the let-go trigger a frame later; a charge shot sees it a frame after that.
-        void Let() { h.Input.TriggerFloat = 0f; Step(); Step(); }
+        void LetGo() { hand.Input.TriggerFloat = 0f; Step(); Step(); }
 
         [Fact]
         public void BoltFliesAtShotSpeedAndSplitsOnAWearable()
         {
-            Sosig a = E(0, 10), b = E(0, 14);
+            Sosig a = Enemy(0, 10), b = Enemy(0, 14);
             var w = new GameObject("W");
             w.transform.SetParent(a.Links[0].transform, false);
             w.transform.localPosition = new Vector3(0, 0, -0.3f);
             w.AddComponent<SphereCollider>().radius = 0.2f;
             var sw = w.AddComponent<SosigWearable>();
             sw.L = a.Links[0];
-            Fire(P<JakShot>());
-            var bolt = One<JakShot>();
+            Fire(Prefab<JakShot>());
+            var bolt = Newest<JakShot>();
             float z = bolt.transform.position.z;
             Step();
-            Assert.Equal(g.ShotSpeed / Range.Fps, bolt.transform.position.z - z, 3);
+            Assert.Equal(gun.ShotSpeed / Range.Fps, bolt.transform.position.z - z, 3);
             Run(0.1f);
             Assert.True(bolt == null);
             Assert.Equal(504f, Lost(a), 1);
@@ -77,12 +77,12 @@ namespace Jak3Guns.Tests
         [Fact]
         public void BoltGlancesOffAWallThenLeapsToTheNearestInRange()
         {
-            var p = P<JakShot>();
+            var p = Prefab<JakShot>();
             p.WallBounces = 1;
             p.ActorDeflects = 2;
             p.DeflectRange = 4f;
             Box(0, 1.2f, 5, 4, 4, 0.2f).transform.rotation = Quaternion.Euler(0, 45, 0);
-            Sosig a = E(-3, 4.8f), b = E(-3, 7), c = E(-3, 1.5f);
+            Sosig a = Enemy(-3, 4.8f), b = Enemy(-3, 7), c = Enemy(-3, 1.5f);
             Fire(p);
             Run(0.5f);
             Assert.Equal(new[] { 840f, 420f, 0f }, new[] { Lost(a), Lost(b), Lost(c) });
@@ -91,57 +91,57 @@ namespace Jak3Guns.Tests
         [Fact]
         public void BoltFizzlesOnAMissAndStrikesOneItStartsIn()
         {
-            var p = P<JakShot>();
-            p.ImpactPrefab = Pre("Fx");
+            var p = Prefab<JakShot>();
+            p.ImpactPrefab = PrefabObject("Fx");
             Fire(p);
             Run(2.95f);
-            Assert.NotNull(One<JakShot>());
+            Assert.NotNull(Newest<JakShot>());
             Run(0.1f);
-            Assert.Null(One<JakShot>());
-            Sosig a = E(0, 0.4f);
-            Let();
+            Assert.Null(Newest<JakShot>());
+            Sosig a = Enemy(0, 0.4f);
+            LetGo();
             Pull();
             Step();
             Assert.Equal(840f, Lost(a));
             var fx = Object.FindObjectsOfType<GameObject>().Single(o => o.name == "Fx(Clone)");
-            Assert.True(fx.transform.position == g.MuzzlePos.position - new Vector3(0, 0, 0.02f));
+            Assert.True(fx.transform.position == gun.MuzzlePos.position - new Vector3(0, 0, 0.02f));
         }
 
         [Fact]
         public void RayHitsAtOnceDrawsAFadingTracerAndGoes()
         {
-            var p = P<JakRayShot>();
+            var p = Prefab<JakRayShot>();
             p.Tracer = p.gameObject.AddComponent<LineRenderer>();
             Fire(p);
-            var t = One<JakRayShot>().Tracer;
-            Vector3 m = g.MuzzlePos.position;
+            var t = Newest<JakRayShot>().Tracer;
+            Vector3 m = gun.MuzzlePos.position;
             Assert.Equal(80f, Vector3.Distance(t.GetPosition(1), m), 2);
-            Sosig a = E(0, 6);
+            Sosig a = Enemy(0, 6);
             Run(0.3f);
-            Let();
+            LetGo();
             Pull();
             Assert.Equal(840f, Lost(a));
-            t = One<JakRayShot>().Tracer;
+            t = Newest<JakRayShot>().Tracer;
             Assert.True(t.GetPosition(0) == m);
             Assert.Equal(0.3f, Vector3.Distance(t.GetPosition(1), a.Links[0].transform.position), 2);
             Run(1.2f);
-            Assert.NotNull(One<JakRayShot>());
+            Assert.NotNull(Newest<JakRayShot>());
             Assert.InRange(t.startColor.a, 0.001f, 0.02f);
             Run(0.06f);
-            Assert.Null(One<JakRayShot>());
+            Assert.Null(Newest<JakRayShot>());
             // A sosig the ray starts in is hit where it starts.
-            Sosig b = E(0, 0.4f);
-            Let();
+            Sosig b = Enemy(0, 0.4f);
+            LetGo();
             Pull();
             Assert.Equal(840f, Lost(b));
-            Assert.True(One<JakRayShot>().Tracer.GetPosition(1) == m);
+            Assert.True(Newest<JakRayShot>().Tracer.GetPosition(1) == m);
         }
 
         [Fact]
         public void ScatterHitsEachInTheFanOnceByDistance()
         {
-            Sosig a = E(0, 2), b = E(4, 9), c = E(-6, 15);
-            var p = P<JakScatterShot>();
+            Sosig a = Enemy(0, 2), b = Enemy(4, 9), c = Enemy(-6, 15);
+            var p = Prefab<JakScatterShot>();
             p.Tracers = new[] { p.gameObject.AddComponent<LineRenderer>() };
             var cone = new GameObject("Cone");
             cone.transform.SetParent(p.transform, false);
@@ -150,7 +150,7 @@ namespace Jak3Guns.Tests
             p.ConeColors = new[] { Color.white, Color.white, Color.white, Color.white };
             Fire(p);
             Assert.Equal(new[] { 1260f, 840f, 0f }, new[] { Lost(a), Lost(b), Lost(c) });
-            var s = One<JakScatterShot>();
+            var s = Newest<JakScatterShot>();
             var t = s.Tracers[0];
             Assert.Equal(0.3f, Vector3.Distance(t.GetPosition(1), b.Links[0].transform.position), 2);
             Assert.True(s.Cone.gameObject.activeSelf);
@@ -165,14 +165,14 @@ namespace Jak3Guns.Tests
         [Fact]
         public void NeedlesSpreadOverThoseInSightAndRetarget()
         {
-            Sosig a = E(-2, 8), b = E(2, 10), c = E(0, 13), d = E(-4, 7);
+            Sosig a = Enemy(-2, 8), b = Enemy(2, 10), c = Enemy(0, 13), d = Enemy(-4, 7);
             Box(-2, 1.2f, 3.6f, 1, 2, 0.2f);
             Body(2);
-            Fire(P<JakNeedle>());
+            Fire(Prefab<JakNeedle>());
             Assert.Equal(3, Object.FindObjectsOfType<JakNeedle>().Length);
             Run(0.5f);
             Assert.Equal(new[] { 420f, 420f, 420f, 0f }, new[] { Lost(a), Lost(b), Lost(c), Lost(d) });
-            Let();
+            LetGo();
             Pull();
             a.BodyState = Sosig.SosigBodyState.Dead;
             Run(0.5f);
@@ -182,11 +182,11 @@ namespace Jak3Guns.Tests
         [Fact]
         public void SaucerHoversAndFiresAtTheLivingInRangeInTurn()
         {
-            Sosig a = E(3, 17), b = E(-4, 12), u = E(2, 10), far = E(0, 55);
+            Sosig a = Enemy(3, 17), b = Enemy(-4, 12), u = Enemy(2, 10), far = Enemy(0, 55);
             u.m_isUnconscious = true;
             u.m_unconsciousTime = 99f;
-            Fire(P<JakSaucer>());
-            var s = One<JakSaucer>();
+            Fire(Prefab<JakSaucer>());
+            var s = Newest<JakSaucer>();
             Run(0.8f);
             Assert.InRange(s.transform.position.z, 13.5f, 15f);
             Run(0.05f);
@@ -196,26 +196,26 @@ namespace Jak3Guns.Tests
             Run(2f);
             Assert.Equal(5f, s.transform.position.y, 2);
             Run(1.8f);
-            Assert.NotNull(One<JakSaucer>());
+            Assert.NotNull(Newest<JakSaucer>());
             Run(0.1f);
-            Assert.Null(One<JakSaucer>());
+            Assert.Null(Newest<JakSaucer>());
             Assert.Equal(4f / 0.12f, (Lost(a) + Lost(b)) / 420f, 0);
             Assert.Equal(new[] { 0f, 0f }, new[] { Lost(u), Lost(far) });
             // Under a ceiling 3 m up it keeps CeilingGap below it.
             Box(0, 3.5f, 14, 20, 1, 20);
-            Let();
+            LetGo();
             Pull();
             Run(2.5f);
-            Assert.Equal(2.4f, One<JakSaucer>().transform.position.y, 2);
+            Assert.Equal(2.4f, Newest<JakSaucer>().transform.position.y, 2);
         }
 
         [Fact]
         public void GrenadeFallsBouncesAndBurstsAtItsLifetime()
         {
             Box(0, 1, 6, 4, 2, 0.2f);
-            Sosig a = E(5, -4), far = E(0, 17);
-            Fire(P<JakGrenade>());
-            var gr = One<JakGrenade>();
+            Sosig a = Enemy(5, -4), far = Enemy(0, 17);
+            Fire(Prefab<JakGrenade>());
+            var gr = Newest<JakGrenade>();
             var ps = new List<Vector3>();
             for (int i = 0; i < 260; i++) { Step(); ps.Add(gr.transform.position); }
             Assert.Equal(-12f, (ps[6].y - 2 * ps[5].y + ps[4].y) * 8100f, 1);
@@ -227,25 +227,25 @@ namespace Jak3Guns.Tests
             Run(0.15f);
             Assert.True(gr == null);
             Assert.Equal(new[] { 5040f, 0f }, new[] { Lost(a), Lost(far) });
-            Vector3 v = R(a).velocity;
+            Vector3 v = BodyOf(a).velocity;
             Assert.True(v.x > 0f && v.y > 0f);
         }
 
         [Fact]
         public void GrenadeBurstsNearASosigOrOnTouchingOne()
         {
-            Sosig a = E(1.8f, 8);
+            Sosig a = Enemy(1.8f, 8);
             Body(3);
-            Fire(P<JakGrenade>());
+            Fire(Prefab<JakGrenade>());
             Run(0.25f);
-            Assert.Null(One<JakGrenade>());
+            Assert.Null(Newest<JakGrenade>());
             Assert.Equal(5040f, Lost(a));
-            ((JakGrenade)g.ShotPrefab).ProximityRange = 0f;
-            Sosig b = E(0, 4, 1.1f);
-            Let();
+            ((JakGrenade)gun.ShotPrefab).ProximityRange = 0f;
+            Sosig b = Enemy(0, 4, 1.1f);
+            LetGo();
             Pull();
             Run(0.15f);
-            Assert.Null(One<JakGrenade>());
+            Assert.Null(Newest<JakGrenade>());
             Assert.Equal(5040f, Lost(b));
         }
 
@@ -253,10 +253,10 @@ namespace Jak3Guns.Tests
         public void NukeSpeedsUpAndBurstsOnWhatItMeetsOrAtItsLifetime()
         {
             Body(3);
-            Sosig d = E(3, 140);
+            Sosig d = Enemy(3, 140);
             d.Mustard = 20000f;
-            Fire(P<JakNuke>());
-            var n = One<JakNuke>().transform;
+            Fire(Prefab<JakNuke>());
+            var n = Newest<JakNuke>().transform;
             float z = n.position.z;
             Step();
             Assert.Equal(20f, (n.position.z - z) * 90f, 0);
@@ -265,76 +265,76 @@ namespace Jak3Guns.Tests
             Step();
             Assert.Equal(40f, (n.position.z - z) * 90f, 1);
             Run(1.4f);
-            Assert.NotNull(One<JakNuke>());
+            Assert.NotNull(Newest<JakNuke>());
             Run(0.1f);
-            Assert.Null(One<JakNuke>());
+            Assert.Null(Newest<JakNuke>());
             Assert.Equal(6560f, d.Mustard);
-            Sosig a = E(0, 90), b = E(45, 90);
+            Sosig a = Enemy(0, 90), b = Enemy(45, 90);
             a.Mustard = b.Mustard = 20000f;
-            Let();
+            LetGo();
             Pull();
             Run(2.9f);
-            Assert.Null(One<JakNuke>());
+            Assert.Null(Newest<JakNuke>());
             Assert.Equal(new[] { 6560f, 6560f, 6560f }, new[] { a.Mustard, b.Mustard, d.Mustard });
         }
 
         [Fact]
         public void WhipLiesAlongTheBarrelHitsWhatItTouchesAndArcsFromItsTip()
         {
-            Sosig a = E(0.3f, 3), t = E(2.5f, 8.2f), far = E(0, 12.5f);
-            var p = P<JakArcWhip>();
+            Sosig a = Enemy(0.3f, 3), t = Enemy(2.5f, 8.2f), far = Enemy(0, 12.5f);
+            var p = Prefab<JakArcWhip>();
             p.Glow = p.gameObject.AddComponent<LineRenderer>();
             Fire(p);
-            var w = One<JakArcWhip>();
+            var w = Newest<JakArcWhip>();
             Run(0.5f);
-            Assert.True(w.Glow.GetPosition(0) == g.MuzzlePos.position);
+            Assert.True(w.Glow.GetPosition(0) == gun.MuzzlePos.position);
             Assert.True(Vector3.Distance(w.Glow.GetPosition(11), new Vector3(0, 1.23f, 8.2f)) < 0.3f);
-            Assert.Equal(27, g.Magazine.m_numRounds);
+            Assert.Equal(27, gun.Magazine.m_numRounds);
             Assert.Equal(new[] { 1680f, 1680f, 0f }, new[] { Lost(a), Lost(t), Lost(far) });
             Run(0.5f);
             Assert.Equal(new[] { 2520f, 2520f }, new[] { Lost(a), Lost(t) });
-            Let();
+            LetGo();
             Assert.True(w == null);
             Pull();
-            Assert.NotNull(One<JakArcWhip>());
+            Assert.NotNull(Newest<JakArcWhip>());
         }
 
         [Fact]
         public void WhipStopsAtAWallAndEndsWhenTheCanisterRunsDry()
         {
             Box(0, 1.2f, 4, 2, 2, 0.2f);
-            Sosig b = E(0, 5.5f);
-            var p = P<JakArcWhip>();
+            Sosig b = Enemy(0, 5.5f);
+            var p = Prefab<JakArcWhip>();
             p.Glow = p.gameObject.AddComponent<LineRenderer>();
             Fire(p);
-            g.Magazine.m_numRounds = 1;
-            var w = One<JakArcWhip>();
+            gun.Magazine.m_numRounds = 1;
+            var w = Newest<JakArcWhip>();
             Run(0.3f);
             Assert.Equal(3.85f, w.Glow.GetPosition(11).z, 2);
             Assert.Equal(0f, Lost(b));
             Run(0.2f);
             Assert.True(w == null);
-            g.Magazine.m_numRounds = 5;
+            gun.Magazine.m_numRounds = 5;
             Step();
-            Assert.NotNull(One<JakArcWhip>());
+            Assert.NotNull(Newest<JakArcWhip>());
         }
 
         [Fact]
         public void DarkShotGrowsFliesCirclingAndChainsItsBlast()
         {
-            Sosig a = E(0, 10), b = E(3, 12), c = E(-4, 13), d = E(0, 25);
-            var p = P<JakDarkShot>();
+            Sosig a = Enemy(0, 10), b = Enemy(3, 12), c = Enemy(-4, 13), d = Enemy(0, 25);
+            var p = Prefab<JakDarkShot>();
             p.Ball = new GameObject("Ball").transform;
             p.Ball.SetParent(p.transform, false);
-            p.LightningPrefab = Pre("Arc").AddComponent<JakLightning>();
+            p.LightningPrefab = PrefabObject("Arc").AddComponent<JakLightning>();
             Fire(p);
-            var s = One<JakDarkShot>();
+            var s = Newest<JakDarkShot>();
             Step();
             Assert.InRange(s.Ball.localScale.x, 0.01f, 0.1f);
             Run(0.5f);
             Assert.Equal(1f, s.Ball.localScale.x);
-            Assert.True(s.transform.position == g.MuzzlePos.position);
-            Let();
+            Assert.True(s.transform.position == gun.MuzzlePos.position);
+            LetGo();
             float r = 0;
             for (int i = 0; i < 20; i++) { Step(); var q = s.transform.position; r = Mathf.Max(r, new Vector3(q.x, q.y - 1.23f, 0).magnitude); }
             Assert.InRange(r, 0.3f, 0.5f);
@@ -354,12 +354,12 @@ namespace Jak3Guns.Tests
         [Fact]
         public void DarkShotLetGoEarlyWaitsForMinChargeAndBurstsAtItsLifetime()
         {
-            Sosig e = E(2, 105);
+            Sosig e = Enemy(2, 105);
             Body(3);
-            Fire(P<JakDarkShot>());
-            Let();
+            Fire(Prefab<JakDarkShot>());
+            LetGo();
             Run(0.2f);
-            Assert.True(One<JakDarkShot>().transform.position == g.MuzzlePos.position);
+            Assert.True(Newest<JakDarkShot>().transform.position == gun.MuzzlePos.position);
             Run(3f);
             Assert.Equal(0f, Lost(e));
             Run(0.1f);
@@ -369,22 +369,22 @@ namespace Jak3Guns.Tests
         [Fact]
         public void GravityWaveFloatsThoseItPassesThenSlamsThem()
         {
-            Sosig a = E(0, 6), b = E(0, 15), hi = E(3, 3, 5);
-            Fire(P<JakGravityWave>());
-            var w = One<JakGravityWave>();
+            Sosig a = Enemy(0, 6), b = Enemy(0, 15), hi = Enemy(3, 3, 5);
+            Fire(Prefab<JakGravityWave>());
+            var w = Newest<JakGravityWave>();
             Assert.True(w.transform.position == new Vector3(0, 0.05f, 1.7f));
             Run(0.3f);
             Assert.True(a.IsUnconscious && !b.IsUnconscious);
             Run(1f);
             Assert.True(b.IsUnconscious && !hi.IsUnconscious);
-            var r = R(a);
+            var r = BodyOf(a);
             Assert.False(r.useGravity);
             Assert.True(r.velocity.y > 0.5f && r.angularVelocity.magnitude > 0.5f);
             Run(7.8f);
             Assert.False(r.useGravity);
             Assert.Equal(0f, Lost(a));
             Run(0.2f);
-            Assert.True(r.useGravity && r.velocity == Vector3.down * 9f && R(b).useGravity);
+            Assert.True(r.useGravity && r.velocity == Vector3.down * 9f && BodyOf(b).useGravity);
             Assert.Equal(new[] { 1680f, 1680f, 0f }, new[] { Lost(a), Lost(b), Lost(hi) });
             Assert.True(a.IsUnconscious);
             Run(1.2f);
@@ -394,15 +394,15 @@ namespace Jak3Guns.Tests
         [Fact]
         public void ShockwaveHitsByChargeAndNearnessAndSparesTheHiddenFar()
         {
-            var p = P<JakShockwave>();
+            var p = Prefab<JakShockwave>();
             p.GroundMask = 1;
             Box(0, 1, 3, 3, 2, 0.2f);
-            Sosig a = E(0, 4.5f), d = E(0, 8), b = E(10.2f, 0.2f), c = E(-11.5f, 0.2f);
+            Sosig a = Enemy(0, 4.5f), d = Enemy(0, 8), b = Enemy(10.2f, 0.2f), c = Enemy(-11.5f, 0.2f);
             foreach (var s in new[] { a, b, c, d }) s.Links[0].gameObject.layer = 1;
             Fire(p);
             Run(1.48f);
-            Let();
-            var w = One<JakShockwave>();
+            LetGo();
+            var w = Newest<JakShockwave>();
             Assert.True(w.transform.position == new Vector3(0, 0.05f, 0.2f));
             Run(0.1f);
             Assert.True(Lost(a) > 420f);
@@ -410,11 +410,11 @@ namespace Jak3Guns.Tests
             Run(1f);
             float a1 = Lost(a);
             Assert.Equal(new[] { 420f, 0f, 0f }, new[] { Lost(b), Lost(c), Lost(d) });
-            Vector3 v = R(a).velocity;
+            Vector3 v = BodyOf(a).velocity;
             Assert.True(v.z > 0f && v.y > 0f);
             Pull();
             Run(3f);
-            Let();
+            LetGo();
             Run(1f);
             Assert.True(Lost(a) - a1 > a1);
             Assert.True(Lost(c) >= 420f);

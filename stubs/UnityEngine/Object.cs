@@ -29,7 +29,6 @@ namespace UnityEngine
         public static bool operator !=(Object x, Object y) { return !(x == y); }
         public override bool Equals(object other) { return other is Object ? this == (Object)other : other == null && !Alive(this); }
         public override int GetHashCode() { return base.GetHashCode(); }
-        public override string ToString() { return name; }
 
         public static T Instantiate<T>(T original) where T : Object { return (T)Copy(original, null); }
 

@@ -97,7 +97,7 @@ namespace Jak3Guns.Tests
             Assert.False(loop.isPlaying);
             Near(0.8f, intro.volume);
             // The loop takes over at 0.02 + 0.5 s.
-            for (int i = 0; i < 44; i++) Step();
+            Steps(44);
             Assert.True(intro.isPlaying);
             Assert.False(loop.isPlaying);
             Step();

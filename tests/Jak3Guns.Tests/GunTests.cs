@@ -10,8 +10,6 @@ namespace Jak3Guns.Tests
 {
     public class GunTests : Scene
     {
-        static void Steps(int n) { for (int i = 0; i < n; i++) Step(); }
-
         static AudioSource Pool(string type)
         {
             return UnityEngine.Object.FindObjectsOfType<FVRPooledAudioSource>().Single(p => p.name == "Pool " + type).GetComponent<AudioSource>();

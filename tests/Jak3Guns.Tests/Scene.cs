@@ -21,6 +21,7 @@ namespace Jak3Guns.Tests
 
         protected static void Run(float seconds) { Range.Run(seconds); }
         protected static void Step() { Frames.Step(1f / Range.Fps); }
+        protected static void Steps(int n) { for (int i = 0; i < n; i++) Step(); }
 
         protected static AudioClip Clip(float seconds) { return AudioClip.Create("clip", (int)(seconds * 1000f), 1, 1000, false); }
 
@@ -34,7 +35,12 @@ namespace Jak3Guns.Tests
         // A live gun firing the class's prefab, a full canister in it, held by a hand.
         protected static JakGun Held<T>(out FVRViveHand hand) where T : JakProjectile
         {
-            JakGun gun = Range.Gun(Range.Shot(typeof(T)));
+            return Held(Range.Shot(typeof(T)), out hand);
+        }
+
+        protected static JakGun Held(JakProjectile shotPrefab, out FVRViveHand hand)
+        {
+            JakGun gun = Range.Gun(shotPrefab);
             Range.Magazine(gun);
             hand = Range.Hand();
             hand.Grab(gun);

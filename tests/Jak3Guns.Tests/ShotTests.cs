@@ -41,10 +41,7 @@ namespace Jak3Guns.Tests
         // Builds the gun for the prefab, grabs it and pulls: the shot leaves on the second frame.
         void Fire(JakProjectile p)
         {
-            gun = Range.Gun(p);
-            Range.Magazine(gun);
-            hand = Range.Hand();
-            hand.Grab(gun);
+            gun = Held(p, out hand);
             Pull();
         }
 

@@ -75,7 +75,7 @@ namespace Jak3Guns
             var radius = MaxRadius * expand;
             if (Ring != null)
             {
-                Ring.localScale = Vector3.one * Mathf.Max(radius, 0.01f);
+                Ring.localScale = Vector3.one * Mathf.Max(radius * 2f, 0.01f);
                 // Once fully spread, the ring hides and stops sweeping.
                 Ring.gameObject.SetActive(expand < 1f);
             }

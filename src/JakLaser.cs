@@ -44,10 +44,9 @@ namespace Jak3Guns
         {
             bool held = Gun != null && Gun.IsHeld;
             if (Beam != null) Beam.enabled = held;
-            if (Sprites == null) return;
             if (!held)
             {
-                Sprites.Clear();
+                if (Sprites != null) Sprites.Clear();
                 return;
             }
 
@@ -78,6 +77,7 @@ namespace Jak3Guns
                 Beam.SetPosition(0, emitterPos);
                 Beam.SetPosition(1, tip);
             }
+            if (Sprites == null) return;
 
             bool locked = hitCollider != null && len <= FireRange && IsEnemy(hitCollider);
 

@@ -367,9 +367,16 @@ namespace Jak3Guns.Tests
         public void GravityWaveFloatsThoseItPassesThenSlamsThem()
         {
             Sosig a = Enemy(0, 6), b = Enemy(0, 15), hi = Enemy(3, 3, 5);
-            Fire(Prefab<JakGravityWave>());
+            var p = Prefab<JakGravityWave>();
+            var ring = new GameObject("Ring");
+            ring.transform.SetParent(p.transform, false);
+            p.Ring = ring.transform;
+            Fire(p);
             var w = Newest<JakGravityWave>();
             Assert.True(w.transform.position == new Vector3(0, 0.05f, 1.7f));
+            // The ring, 1 m across at scale 1, spans the wave's diameter.
+            Step();
+            Assert.Equal(2f * p.MaxRadius / (Range.Fps * p.ExpandTime), w.Ring.localScale.x, 4);
             Run(0.3f);
             Assert.True(a.IsUnconscious && !b.IsUnconscious);
             Run(1f);

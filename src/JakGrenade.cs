@@ -65,7 +65,7 @@ namespace Jak3Guns
             }
 
             // A walker close enough sets it off, whether or not it is moving.
-            if (JakTargets.InSphere(transform.position, ProximityRange, (int)HitMask, m_own).Count > 0)
+            if (JakTargets.InSphere(transform.position, ProximityRange, HitMask, m_own).Count > 0)
             {
                 Burst(transform.position);
                 return;
@@ -78,7 +78,7 @@ namespace Jak3Guns
             if (dist <= 1e-5f) return;
 
             RaycastHit[] hits = Physics.SphereCastAll(transform.position, Radius, move / dist, dist,
-                (int)HitMask, QueryTriggerInteraction.Ignore);
+                HitMask, QueryTriggerInteraction.Ignore);
             RaycastHit first = new RaycastHit();
             bool found = false;
             var player = GM.CurrentPlayerBody;
@@ -130,7 +130,7 @@ namespace Jak3Guns
 
             GM.CurrentSceneSettings.PingReceivers(point);
 
-            var hits = JakTargets.InSphere(point, BlastRadius, (int)HitMask, m_own);
+            var hits = JakTargets.InSphere(point, BlastRadius, HitMask, m_own);
             for (int i = 0; i < hits.Count; i++)
             {
                 if (hits[i].Aim == null) continue;

@@ -250,12 +250,12 @@ namespace Jak3Guns
         {
             if (t.Collider == null) return;
             var point = t.Aim != null ? t.Aim.position : t.Collider.transform.position;
-            var o = point - m_blastPoint;
+            var offset = point - m_blastPoint;
             // A target sitting on the blast point is pushed straight up.
-            var outward = o.sqrMagnitude > 0.0001f ? o.normalized : Vector3.up;
+            var outward = offset.sqrMagnitude > 0.0001f ? offset.normalized : Vector3.up;
             // Outward (1,0,0) becomes (0.89,0.45,0), about 27° above level.
-            var up = (outward + Vector3.up * 0.5f).normalized;
-            Jak3Guns.JakDamage.Hit(t.Collider, JakDamage, point, up, -outward, m_iff, m_blastPoint, PushSpeed);
+            var push = (outward + Vector3.up * 0.5f).normalized;
+            Jak3Guns.JakDamage.Hit(t.Collider, JakDamage, point, push, -outward, m_iff, m_blastPoint, PushSpeed);
         }
 
         private enum Phase { Charging, Flying, Blast }

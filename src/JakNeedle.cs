@@ -143,7 +143,7 @@ namespace Jak3Guns
             RaycastHit[] hits = Physics.SphereCastAll(transform.position, CastRadius, dir, dist,
                                                       HitMask, QueryTriggerInteraction.Ignore);
             RaycastHit best = default(RaycastHit);
-            bool found0 = false;
+            bool struck = false;
             FVRPlayerBody body = GM.CurrentPlayerBody;
             for (int i = 0; i < hits.Length; i++)
             {
@@ -151,10 +151,10 @@ namespace Jak3Guns
                 if (m_own != null && c.attachedRigidbody == m_own) continue;
                 // The player's own body is never hit.
                 if (body != null && c.transform.IsChildOf(body.transform)) continue;
-                if (!found0 || hits[i].distance < best.distance) { best = hits[i]; found0 = true; }
+                if (!struck || hits[i].distance < best.distance) { best = hits[i]; struck = true; }
             }
 
-            if (found0)
+            if (struck)
             {
                 // Unity reports a zero point for colliders already overlapping at the cast start,
                 // so the point is rebuilt along the path.

@@ -87,19 +87,19 @@ namespace Jak3Guns
                 Instantiate(ExplosionPrefab, point, Quaternion.identity);
             GM.CurrentSceneSettings.PingReceivers(point);
 
-            List<JakTarget> wide = JakTargets.InSphere(point, BlastRadius, HitMask, m_own, false);
+            List<JakTarget> targets = JakTargets.InSphere(point, BlastRadius, HitMask, m_own, false);
 
-            for (int i = 0; i < wide.Count; i++)
+            for (int i = 0; i < targets.Count; i++)
             {
-                if (wide[i].Aim == null) continue;
-                Vector3 at = wide[i].Aim.position;
+                if (targets[i].Aim == null) continue;
+                Vector3 at = targets[i].Aim.position;
                 Vector3 away = at - point;
                 // A target exactly at the blast centre is pushed straight up instead of along an
                 // undefined direction.
                 away = away.sqrMagnitude > 0.0001f ? away.normalized : Vector3.up;
                 // Every target in the sphere takes the same JakDamage, with no falloff by distance
                 // and no armor pierce.
-                Jak3Guns.JakDamage.Hit(wide[i].Collider, this.JakDamage, at,
+                Jak3Guns.JakDamage.Hit(targets[i].Collider, this.JakDamage, at,
                                     (away + Vector3.up * 0.6f).normalized,   // knock upward too
                                     -away, m_iff, point, PushSpeed, 0f);
             }

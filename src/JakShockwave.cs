@@ -186,10 +186,10 @@ namespace Jak3Guns
             List<JakTarget> found = JakTargets.InSphere(m_origin, radius, HitMask, m_own);
             for (int i = 0; i < found.Count; i++)
             {
-                JakTarget t2 = found[i];
-                if (t2.Aim == null || m_hit.Contains(t2.Key)) continue;
+                JakTarget target = found[i];
+                if (target.Aim == null || m_hit.Contains(target.Key)) continue;
 
-                Vector3 at = t2.Aim.position;
+                Vector3 at = target.Aim.position;
                 // Flattened, so CloseRange and the push direction use horizontal distance only.
                 Vector3 away = at - m_origin; away.y = 0f;
                 // The ball has width, so it doesn't need an exact crossing: within CloseRange
@@ -197,7 +197,7 @@ namespace Jak3Guns
                 if (away.magnitude > CloseRange &&
                     Physics.Linecast(m_origin + Vector3.up * 0.5f, at, GroundMask, QueryTriggerInteraction.Ignore)) continue;
 
-                m_hit.Add(t2.Key);
+                m_hit.Add(target.Key);
                 // A target straight above the centre has no horizontal direction, so it is pushed
                 // along world forward.
                 Vector3 dir = away.sqrMagnitude > 1e-4f ? away.normalized : Vector3.forward;
@@ -205,7 +205,7 @@ namespace Jak3Guns
                 Vector3 push = (dir + Vector3.up * 0.35f).normalized;
 
                 // Blast damage with a shove away from the centre of the wave.
-                JakDamage.Hit(t2.Collider, Mathf.Max(1f, BaseDamage * damage), at, push, -dir, m_iff, m_origin, Mathf.Lerp(PushMin, PushMax, damage), 0f);
+                JakDamage.Hit(target.Collider, Mathf.Max(1f, BaseDamage * damage), at, push, -dir, m_iff, m_origin, Mathf.Lerp(PushMin, PushMax, damage), 0f);
             }
 
             // Dims to a quarter as the wave reaches its edge, then fades to zero over the 0.3 s

@@ -174,12 +174,12 @@ namespace Jak3Guns
             // own m_maxRadius. A weak charge stops growing early.
             float t = Mathf.Clamp01(m_age / ExpandTime);
             float radius = Mathf.Min(Mathf.Lerp(MinRadius, MaxRadius, t), m_maxRadius);
-            // fresh is how far along its own reach the wave is, 0 to 1. A zero-strength wave has
+            // spent is how far along its own reach the wave is, 0 to 1. A zero-strength wave has
             // no reach beyond MinRadius, so it counts as spent.
-            float fresh = m_maxRadius > MinRadius ? (radius - MinRadius) / (m_maxRadius - MinRadius) : 1f;
-            // Example: strength 0.5 (reach 10.5), radius 6 gives fresh 3/7.5 = 0.4, so damage is
+            float spent = m_maxRadius > MinRadius ? (radius - MinRadius) / (m_maxRadius - MinRadius) : 1f;
+            // Example: strength 0.5 (reach 10.5), radius 6 gives spent 3/7.5 = 0.4, so damage is
             // 0.5 × 0.6 = 0.3.
-            float damage = Mathf.Lerp(m_strength, 0f, fresh);
+            float damage = Mathf.Lerp(m_strength, 0f, spent);
 
             // The charge goes away at the same rate the radius grows.
 
@@ -210,7 +210,7 @@ namespace Jak3Guns
 
             // Dims to a quarter as the wave reaches its edge, then fades to zero over the 0.3 s
             // after ExpandTime.
-            float fade = Mathf.Lerp(1f, 0.25f, fresh) * (t >= 1f ? Mathf.Clamp01(1f - (m_age - ExpandTime) / 0.3f) : 1f);
+            float fade = Mathf.Lerp(1f, 0.25f, spent) * (t >= 1f ? Mathf.Clamp01(1f - (m_age - ExpandTime) / 0.3f) : 1f);
 
             if (Band != null)
             {

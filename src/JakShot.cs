@@ -172,15 +172,15 @@ namespace Jak3Guns
                 transform.position = point;
                 DrawBeam();
                 // Fully qualified because the JakDamage field hides the class name.
-                bool killed = Jak3Guns.JakDamage.Hit(best.collider, JakDamage, point, dir, best.normal, m_iff, m_start, PushSpeed, ArmorPierce);
+                bool landed = Jak3Guns.JakDamage.Hit(best.collider, JakDamage, point, dir, best.normal, m_iff, m_start, PushSpeed, ArmorPierce);
 
                 // Who heard it: gunfire alerts anything listening nearby.
                 FistVR.GM.CurrentSceneSettings.PingReceivers(point);
 
-                // A kill leaps on if a target is in range. A kill never glances off walls, and a
-                // kill with nothing to leap to ends here.
-                if (killed && m_deflects > 0 && Deflect(best.collider, point)) return;
-                if (!killed && m_bounces > 0) { Bounce(point, best.normal); return; }
+                // Damage that lands leaps on if a target is in range. It never glances off walls,
+                // and with nothing to leap to it ends here.
+                if (landed && m_deflects > 0 && Deflect(best.collider, point)) return;
+                if (!landed && m_bounces > 0) { Bounce(point, best.normal); return; }
                 End(point, best.normal, ImpactPrefab);
             }
             else
